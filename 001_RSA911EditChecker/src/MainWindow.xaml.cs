@@ -220,8 +220,8 @@ namespace RSA911EditChecker
             await Task.Run(() =>
             {
                 Stopwatch stopwatch = Stopwatch.StartNew();
-                csvFIPCodeData = Files.ReadFIPSCOdeCsvFile("FIPSCodes.csv", false, ref errorMessage);
-                csvData = Files.ReadCsvFile(fileName, extractContainsHeaderRow, ref errorMessage);
+                csvFIPCodeData = Files.ReadFIPSCOdeCsvFile("FIPSCodes.csv", false, out errorMessage);
+                csvData = Files.ReadCsvFile(fileName, extractContainsHeaderRow, out errorMessage);
                 if (string.IsNullOrEmpty(errorMessage))
                 {
                     // Every extract row gets a 1-based "Row" number, so reported errors can point
@@ -267,7 +267,7 @@ namespace RSA911EditChecker
                         }
                         int totalEditChecks = 0;
                         int totalErrors = 0;
-                        rulesResults = RulesEngine.ProcessRules(list_of_files, ref totalEditChecks, csvData, ref totalErrors, sqlConn, showAllErrors);
+                        rulesResults = RulesEngine.ProcessRules(list_of_files, out totalEditChecks, csvData, out totalErrors, sqlConn, showAllErrors);
                         stopwatch.Stop();
                         TimeSpan ts = stopwatch.Elapsed;
                         result = "* " + Sql.RetrieveSummaryTitle(sqlConn) + "\n* Imported " + csvData.Rows.Count.ToString() + " rows\n* Ran a total of " + totalEditChecks.ToString() + " edit checks\n* Found " + rulesResults.Rows.Count.ToString() + " unique issues and " + totalErrors.ToString() + " total errors in the uploaded data\n* Total Processing Time " + ts.ToString("mm\\:ss");

@@ -218,21 +218,21 @@ namespace RSA911EditCheckerLib
                     else
                     {
                         // Without showAllErrors, identifiers are listed for the first 30 errors,
-                        // and ", ..." is added at the 30th.
+                        // and ", ..." is added when a 31st error exists.
                         if (errorCount <= errorRowExamples || showAllErrors)
                         {
                             drSummary["Error Row"] = drSummary["Error Row"] + ", " + reader[elementUniqueIdentifierColumn].ToString();
                             drSummary["Cleaned Error Row"] = drSummary["Cleaned Error Row"] + ", " + reader[elementUniqueIdentifierColumnCleaned].ToString();
                         }
-                        if (errorCount == errorRowExamples && !showAllErrors)
+                        if (errorCount == errorRowExamples + 1 && !showAllErrors)
                         {
                             drSummary["Error Row"] = drSummary["Error Row"] + ", ...";
                             drSummary["Cleaned Error Row"] = drSummary["Cleaned Error Row"] + ", ...";
                         }
                     }
                 }
-                // At exactly 30 errors the header still says "thirty examples" and the "..."
-                // marker appears even though nothing was left out.
+                // At exactly 30 errors the header still says "thirty examples"; the "..." marker
+                // appears only when an error was left out.
                 if (errorCount >= errorRowExamples)
                 {
                     if (showAllErrors)
