@@ -80,11 +80,15 @@ namespace RSA911EditCheckerLib.Tests
         }
 
         [Fact]
-        public void TitleNamesABlindAgency()
+        public void TitleNamesABlindAgencyOrAnUnknownCode()
         {
             using (var connection = Extract.Load(Extract.NewFolder(), "2025,4,x,057,A1\n", false, out DataTable csvData))
             {
                 Assert.Equal("Importing data for Alabama Blind for Program Year 2025 Q4", Sql.RetrieveSummaryTitle(connection));
+            }
+            using (var connection = Extract.Load(Extract.NewFolder(), "2025,4,x,VR,A1\n", false, out DataTable csvData))
+            {
+                Assert.Equal("Importing data for Agency Code: 'VR' not found for Program Year 2025 Q4", Sql.RetrieveSummaryTitle(connection));
             }
         }
     }

@@ -145,18 +145,20 @@ namespace RSA911EditChecker
                 columnNames = csvData.Columns.Cast<DataColumn>().Select(column => column.ColumnName).ToArray();
                 header = string.Join(",", columnNames);
                 lines.Add(header);
-                // Values are joined with commas and no quoting, so a value containing a comma
-                // shifts the columns that follow it.
-                rows = csvData.AsEnumerable().Select(row => string.Join(",", row.ItemArray));
+                // A value containing a comma, quote or line break is quoted, with its quotes doubled,
+                // so it stays in its own column.
+                rows = csvData.AsEnumerable().Select(row => string.Join(",", row.ItemArray.Select(value => value.ToString().IndexOfAny(new[] { ',', '"', '\n' }) < 0 ? value.ToString() : "\"" + value.ToString().Replace("\"", "\"\"") + "\"")));
                 lines.AddRange(rows);
                 try
                 {
-                    StreamWriter writer = new StreamWriter("RSA-911 Edit Checker Secure Extract.csv");
-                    foreach (string line in lines)
+                    using (StreamWriter writer = new StreamWriter("RSA-911 Edit Checker Secure Extract.csv"))
                     {
-                        writer.WriteLine(line);
+                        foreach (string line in lines)
+                        {
+                            writer.WriteLine(line);
+                        }
+                        writer.Close();
                     }
-                    writer.Close();
                     Process.Start("RSA-911 Edit Checker Secure Extract.csv");
                 }
                 catch (Exception ex)
@@ -244,8 +246,8 @@ namespace RSA911EditChecker
                         ";Integrated Security=SSPI;Trusted_Connection=Yes;"})))
                     {
                         sqlConn.Open();
-                        // A failed insert is logged and the rules still run, against whatever the
-                        // database holds.
+                        // A failed insert is logged and reported, and no rules run against whatever
+                        // the database still holds.
                         try
                         {
                             Sql.InsertDataIntoSql(csvData, csvFIPCodeData, sqlConn);
@@ -254,6 +256,8 @@ namespace RSA911EditChecker
                         {
                             logger.Error(ex.Message);
                             WriteEvent(ex.Message);
+                            errorMessage = ex.Message;
+                            return;
                         }
                         List<string> list_of_files = new List<string>();
                         foreach (BoolStringClass item in TheList.Where(item => item.Checked).ToList())
@@ -477,6 +481,7 @@ namespace RSA911EditChecker
             if (!CheckForNewerServerRules(out newServerRulesDate) || string.IsNullOrEmpty(newServerRulesDate))
             {
                 MessageBox.Show("Did not find a newer version of the RSA Rules to install.", "RSA-911 Edit Checker", MessageBoxButton.OK, MessageBoxImage.Information);
+                SetButtonVisibility();
                 return;
             }
             if (!Directory.Exists(RSARulesRoot))
@@ -802,20 +807,27 @@ namespace RSA911EditChecker
 
         /// <summary>
         /// Creating an event source needs administrative rights, so the first call on a machine
-        /// without the "Application" source can throw. Each call writes two entries, the second
-        /// tagged as an error with event id 234.
+        /// without the "Application" source can fail; that failure is only logged. Each call writes
+        /// two entries, the second tagged as an error with event id 234.
         /// </summary>
         private void WriteEvent(string errorMessage)
         {
             string eventLogName = "Application";
             string eventLogSourceSource = "Application";
             string defaultText = errorMessage;
-            if (!EventLog.SourceExists(eventLogName))
+            try
             {
-                EventLog.CreateEventSource(eventLogName, eventLogSourceSource);
+                if (!EventLog.SourceExists(eventLogName))
+                {
+                    EventLog.CreateEventSource(eventLogName, eventLogSourceSource);
+                }
+                EventLog.WriteEntry(eventLogName, defaultText);
+                EventLog.WriteEntry(eventLogName, defaultText, EventLogEntryType.Error, 234);
             }
-            EventLog.WriteEntry(eventLogName, defaultText);
-            EventLog.WriteEntry(eventLogName, defaultText, EventLogEntryType.Error, 234);
+            catch (Exception ex)
+            {
+                logger.Error(ex, "Unable to write to the event log");
+            }
         }
     }
 }

@@ -35,22 +35,24 @@ namespace RSA911EditCheckerLib
             }
 
             string agencyDescription = null;
+            // A code that is not a whole number has no numeric match and is reported as not found.
+            bool isNumeric = int.TryParse(agencyCode, out int numericCode);
             var agencies = agencyCodeList();
             if (agencies.Find(a => a.GeneralCombinedCode == agencyCode) != null)
             {
                 agencyDescription = agencies.Find(a => a.GeneralCombinedCode == agencyCode).AgencyName + " General/Combined";
             }
-            else if (agencies.Find(a => Convert.ToInt32(a.GeneralCombinedCode) == Convert.ToInt32(agencyCode)) != null)
+            else if (isNumeric && agencies.Find(a => Convert.ToInt32(a.GeneralCombinedCode) == numericCode) != null)
             {
-                agencyDescription = agencies.Find(a => Convert.ToInt32(a.GeneralCombinedCode) == Convert.ToInt32(agencyCode)).AgencyName + " General/Combined";
+                agencyDescription = agencies.Find(a => Convert.ToInt32(a.GeneralCombinedCode) == numericCode).AgencyName + " General/Combined";
             }
             else if (agencies.Find(a => a.BlindCode == agencyCode) != null)
             {
                 agencyDescription = agencies.Find(a => a.BlindCode == agencyCode).AgencyName + " Blind";
             }
-            else if (agencies.Find(a => Convert.ToInt32(a.BlindCode) == Convert.ToInt32(agencyCode)) != null)
+            else if (isNumeric && agencies.Find(a => Convert.ToInt32(a.BlindCode) == numericCode) != null)
             {
-                agencyDescription = agencies.Find(a => Convert.ToInt32(a.BlindCode) == Convert.ToInt32(agencyCode)).AgencyName + " Blind";
+                agencyDescription = agencies.Find(a => Convert.ToInt32(a.BlindCode) == numericCode).AgencyName + " Blind";
             }
             else
             {

@@ -97,7 +97,7 @@ namespace RSA911EditCheckerLib
             try
             {
                 // Drops and recreates the table, so every load replaces the previous extract. The
-                // Row column is not in the DataTable, so the bulk copy leaves it NULL.
+                // caller adds and numbers the Row column, so the bulk copy fills it.
                 string sql = "IF OBJECT_ID('" + QuoteIdentifier(SqlTableName).Replace("'", "''") + "', 'U') IS NOT NULL DROP TABLE " + QuoteIdentifier(SqlTableName) + "; CREATE TABLE [dbo]." + QuoteIdentifier(SqlTableName) + "([Row] [INT] NULL";
                 int i = 1;
                 foreach (var column in csvFileData.Columns)
@@ -193,7 +193,7 @@ namespace RSA911EditCheckerLib
                 DataRow drSummary = results.NewRow();
                 while (reader.Read())
                 {
-                    // A NULL Row makes Convert.ToInt32 return 0. The range starts at 0 and is
+                    // Row is numbered by the caller before the load. The range starts at 0 and is
                     // reset to the first row seen, so the lower bound is the true minimum.
                     int testRow0 = System.Convert.ToInt32(reader["Row"]);
                     if (testRow0 < currentLowerRow)
@@ -295,7 +295,7 @@ namespace RSA911EditCheckerLib
                     + " for Program Year " + reader["ProgramYear"].ToString()
                     + " Q" + reader["Quarter"].ToString();
             }
-
+            reader.Close();
 
             return title;
         }
