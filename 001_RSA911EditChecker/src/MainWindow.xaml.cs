@@ -147,7 +147,7 @@ namespace RSA911EditChecker
                 lines.Add(header);
                 // A value containing a comma, quote or line break is quoted, with its quotes doubled,
                 // so it stays in its own column.
-                rows = csvData.AsEnumerable().Select(row => string.Join(",", row.ItemArray.Select(value => value.ToString().IndexOfAny(new[] { ',', '"', '\n' }) < 0 ? value.ToString() : "\"" + value.ToString().Replace("\"", "\"\"") + "\"")));
+                rows = csvData.AsEnumerable().Select(row => string.Join(",", row.ItemArray.Select(value => value.ToString()).Select(text => text.IndexOfAny(new[] { ',', '"', '\n' }) < 0 ? text : "\"" + text.Replace("\"", "\"\"") + "\"")));
                 lines.AddRange(rows);
                 try
                 {
