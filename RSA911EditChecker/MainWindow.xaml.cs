@@ -50,7 +50,7 @@ namespace RSA911EditChecker
         private RunState runState;
         private DataTable rulesResults = new DataTable();
         private DataTable csvData = new DataTable();
-        private DataTable csvFIPCodeData = new DataTable();
+        private DataTable csvFIPSCodeData = new DataTable();
         private const string RSAEditCheckerRulesRootFolder = "\\Brightfield RSA-911 Edit Checker Rules\\";
         private const string RSAEditChecks = "RSA Edit Checks";
         private const string RSAEditChecksCheckboxText = "Latest RSA Edit Checks";
@@ -222,7 +222,7 @@ namespace RSA911EditChecker
             await Task.Run(() =>
             {
                 Stopwatch stopwatch = Stopwatch.StartNew();
-                csvFIPCodeData = Files.ReadFIPSCOdeCsvFile("FIPSCodes.csv", false, out errorMessage);
+                csvFIPSCodeData = Files.ReadFIPSCodeCsvFile("FIPSCodes.csv", false, out errorMessage);
                 csvData = Files.ReadCsvFile(fileName, extractContainsHeaderRow, out errorMessage);
                 if (string.IsNullOrEmpty(errorMessage))
                 {
@@ -250,7 +250,7 @@ namespace RSA911EditChecker
                         // the database still holds.
                         try
                         {
-                            Sql.InsertDataIntoSql(csvData, csvFIPCodeData, sqlConn);
+                            Sql.InsertDataIntoSql(csvData, csvFIPSCodeData, sqlConn);
                         }
                         catch (Exception ex)
                         {

@@ -115,7 +115,7 @@ namespace RSA911EditCheckerLib
         /// Same loader as ReadCsvFile without the year check. Sql.CreateFIPSCodeTable requires
         /// Element2 and Element3 to be non-null and at most 2 and 3 characters long.
         /// </summary>
-        public static DataTable ReadFIPSCOdeCsvFile(string fileName, bool containsHeaderRow, out string errorMessage)
+        public static DataTable ReadFIPSCodeCsvFile(string fileName, bool containsHeaderRow, out string errorMessage)
         {
             var csvFIPSCodeData = new DataTable();
             errorMessage = String.Empty;
@@ -178,14 +178,14 @@ namespace RSA911EditCheckerLib
         /// </summary>
         public static List<string> GetRsaEditCheckFolders(string RSARuleRootFolder)
         {
-            List<string> rsaEditCheckFiles = new List<string>();
+            List<string> rsaEditCheckFolders = new List<string>();
             DirectoryInfo dir = new DirectoryInfo(RSARuleRootFolder);
             DirectoryInfo[] directories = dir.GetDirectories("*.*", System.IO.SearchOption.TopDirectoryOnly);
             foreach (var directory in directories)
             {
-                rsaEditCheckFiles.Add(directory.FullName);
+                rsaEditCheckFolders.Add(directory.FullName);
             }
-            return rsaEditCheckFiles;
+            return rsaEditCheckFolders;
         }
 
         public static List<string> GetRsaEditCheckFiles(string rulesFolder)

@@ -28,7 +28,7 @@ namespace RSA911EditCheckerLib
                     {
                         // Each condition that returns rows adds one summary row to the same
                         // results table.
-                        results = Sql.RunSql(rules.Rule.DataElement, results, rules.Rule.ElementNumber, condition.Title, condition.Sql, csvData, out thisTotalErrorCount, dbConnection, new DirectoryInfo(rsaRulesFolder).Name, showAllErrors);
+                        results = Sql.RunSql(rules.Rule.DataElement, results, rules.Rule.ElementNumber, condition.ErrorMessage, condition.Sql, csvData, out thisTotalErrorCount, dbConnection, new DirectoryInfo(rsaRulesFolder).Name, showAllErrors);
                         ruleCount = ruleCount + 1;
                         totalErrorCount = totalErrorCount + thisTotalErrorCount;
                     }
@@ -39,9 +39,8 @@ namespace RSA911EditCheckerLib
 
         public static void ReadFirstRule(string rsaRulesFile)
         {
-            
             // Reads a rule file only to record the rules version and modified date in RulesXml.
-            var rules = RulesXml.ReadRuleXml(rsaRulesFile, true);
+            RulesXml.ReadRuleXml(rsaRulesFile, true);
         }
 
         public static RulesXml.RsaRules ReadServerFirstRule(string rsaRulesFile)

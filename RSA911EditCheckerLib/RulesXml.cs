@@ -36,7 +36,7 @@ namespace RSA911EditCheckerLib
             public class Condition
             {
                 [XmlAttribute("ErrorMessage")]
-                public string Title { get; set; }
+                public string ErrorMessage { get; set; }
 
                 [XmlElement("SQL")]
                 public string Sql { get; set; }

@@ -45,20 +45,20 @@ namespace RSA911EditCheckerLib
         /// #luFIPS is a temp table, it exists only on this connection, so rule queries must run on
         /// the same open connection.
         /// </summary>
-        public static void InsertDataIntoSql(DataTable csvFileData, DataTable csvFIPCodeData, SqlConnection dbConnection)
+        public static void InsertDataIntoSql(DataTable csvFileData, DataTable csvFIPSCodeData, SqlConnection dbConnection)
         {
             CreateDatabase(dbConnection);
 
-            CreateFIPSCodeTable(dbConnection, csvFIPCodeData, "#luFIPS");
+            CreateFIPSCodeTable(dbConnection, csvFIPSCodeData, "#luFIPS");
             using (SqlBulkCopy sqlBulkCopy = new SqlBulkCopy(dbConnection))
             {
                 // Set the database table name
                 sqlBulkCopy.DestinationTableName = "#luFIPS";
-                foreach (var column in csvFIPCodeData.Columns)
+                foreach (var column in csvFIPSCodeData.Columns)
                 {
                     sqlBulkCopy.ColumnMappings.Add(column.ToString(), column.ToString());
                 }
-                sqlBulkCopy.WriteToServer(csvFIPCodeData);
+                sqlBulkCopy.WriteToServer(csvFIPSCodeData);
             }
 
             CreateTable(dbConnection, csvFileData);
@@ -81,10 +81,10 @@ namespace RSA911EditCheckerLib
         {
             try
             {
-                SqlCommand command1 = dbConnection.CreateCommand();
-                command1.CommandText = "IF NOT EXISTS (SELECT NAME FROM SYS.DATABASES WHERE NAME=@databaseName) BEGIN DECLARE @createSql NVARCHAR(MAX) = N'CREATE DATABASE ' + QUOTENAME(@databaseName); EXEC(@createSql) END";
-                command1.Parameters.AddWithValue("@databaseName", (object)SqlDatabaseName ?? System.DBNull.Value);
-                command1.ExecuteNonQuery();
+                SqlCommand command = dbConnection.CreateCommand();
+                command.CommandText = "IF NOT EXISTS (SELECT NAME FROM SYS.DATABASES WHERE NAME=@databaseName) BEGIN DECLARE @createSql NVARCHAR(MAX) = N'CREATE DATABASE ' + QUOTENAME(@databaseName); EXEC(@createSql) END";
+                command.Parameters.AddWithValue("@databaseName", (object)SqlDatabaseName ?? System.DBNull.Value);
+                command.ExecuteNonQuery();
             }
             catch
             {
@@ -105,9 +105,9 @@ namespace RSA911EditCheckerLib
                     sql = sql + ",[Element" + i++ + "] [NVARCHAR](MAX) NULL";
                 }
                 sql = sql + ")";
-                using (SqlCommand command1 = new SqlCommand(sql, dbConnection))
+                using (SqlCommand command = new SqlCommand(sql, dbConnection))
                 {
-                    command1.ExecuteNonQuery();
+                    command.ExecuteNonQuery();
                 }
             }
             catch
@@ -128,9 +128,9 @@ namespace RSA911EditCheckerLib
                     sql = sql + ",[Element" + i++ + "] [NVARCHAR](MAX) NULL";
                 }
                 sql = sql + ")";
-                using (SqlCommand command1 = new SqlCommand(sql, dbConnection))
+                using (SqlCommand command = new SqlCommand(sql, dbConnection))
                 {
-                    command1.ExecuteNonQuery();
+                    command.ExecuteNonQuery();
                 }
                 // Element2 plus Element3 form the persisted, indexed FIPS_Code. For example, "01"
                 // and "003" give "01003". NOT NULL makes this fail if the CSV had blank cells in
@@ -139,9 +139,9 @@ namespace RSA911EditCheckerLib
                + "ALTER TABLE dbo.#luFIPS ALTER COLUMN Element3 varchar(3) NOT NULL;"
                + "ALTER TABLE dbo.#luFIPS ADD FIPS_Code AS(Element2 +Element3) PERSISTED;"
                + "CREATE INDEX AEix_FIPS_Code ON dbo.#luFIPS(FIPS_Code);";
-                using (SqlCommand command1 = new SqlCommand(sql2, dbConnection))
+                using (SqlCommand command = new SqlCommand(sql2, dbConnection))
                 {
-                    command1.ExecuteNonQuery();
+                    command.ExecuteNonQuery();
                 }
             }
             catch
@@ -195,14 +195,14 @@ namespace RSA911EditCheckerLib
                 {
                     // Row is numbered by the caller before the load. The range starts at 0 and is
                     // reset to the first row seen, so the lower bound is the true minimum.
-                    int testRow0 = System.Convert.ToInt32(reader["Row"]);
-                    if (testRow0 < currentLowerRow)
+                    int rowNumber = System.Convert.ToInt32(reader["Row"]);
+                    if (rowNumber < currentLowerRow)
                     {
-                        currentLowerRow = testRow0;
+                        currentLowerRow = rowNumber;
                     }
-                    if (testRow0 > currentUpperRow)
+                    if (rowNumber > currentUpperRow)
                     {
-                        currentUpperRow = testRow0;
+                        currentUpperRow = rowNumber;
                     }
                     errorCount = errorCount + 1;
                     if (errorCount == 1)
@@ -213,7 +213,7 @@ namespace RSA911EditCheckerLib
                         drSummary["Error Row"] = reader[elementUniqueIdentifierColumn];
                         drSummary["Cleaned Error Row"] = reader[elementUniqueIdentifierColumnCleaned];
                         drSummary["Edit Type"] = ruleFolder;
-                        currentLowerRow = testRow0;
+                        currentLowerRow = rowNumber;
                     }
                     else
                     {

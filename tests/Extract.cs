@@ -30,7 +30,7 @@ namespace RSA911EditCheckerLib.Tests
         {
             File.WriteAllText(Path.Combine(folder, "FIPSCodes.csv"), FipsCodes);
             File.WriteAllText(Path.Combine(folder, "extract.csv"), extract);
-            DataTable fipsData = Files.ReadFIPSCOdeCsvFile(Path.Combine(folder, "FIPSCodes.csv"), false, out string errorMessage);
+            DataTable fipsData = Files.ReadFIPSCodeCsvFile(Path.Combine(folder, "FIPSCodes.csv"), false, out string errorMessage);
             Assert.Equal("", errorMessage);
             csvData = Files.ReadCsvFile(Path.Combine(folder, "extract.csv"), containsHeaderRow, out errorMessage);
             Assert.Equal("", errorMessage);
