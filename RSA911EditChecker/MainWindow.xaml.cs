@@ -79,7 +79,7 @@ namespace RSA911EditChecker
             {
                 // Loads the version and modified date into RulesXml; CheckForNewerServerRules
                 // compares against them.
-                RulesEngine.ReadFirstRule(RSARulesRoot + "RSA Edit Checks\\Element1.xml");
+                RulesEngine.ReadFirstRule(RSARulesRoot + RSAEditChecks + "\\" + RSAFirstRuleFile);
                 string newServerRulesDate;
                 if (CheckForNewerServerRules(out newServerRulesDate))
                 {
@@ -114,8 +114,7 @@ namespace RSA911EditChecker
             OpenFileDialog openFileDialog = new OpenFileDialog();
             if (openFileDialog.ShowDialog().GetValueOrDefault())
             {
-                string fileName = openFileDialog.FileName;
-                txtFileName.Text = fileName;
+                txtFileName.Text = openFileDialog.FileName;
                 runState = RunState.ExtractFileSelected;
             }
             SetButtonVisibility();
@@ -192,11 +191,10 @@ namespace RSA911EditChecker
             {
                 pbRun.Visibility = Visibility.Visible;
                 pbRun.IsIndeterminate = true;
-                Label summaryLabel = lblResultSummary;
                 // ProcessFile does its work on a thread-pool thread; awaiting here keeps the
                 // window responsive while the progress bar spins.
                 string summary = await ProcessFile(txtFileName.Text, chkboxHeaderRow.IsChecked.GetValueOrDefault(), chkboxShowAllErrors.IsChecked.GetValueOrDefault());
-                summaryLabel.Content = summary;
+                lblResultSummary.Content = summary;
                 pbRun.IsIndeterminate = false;
                 pbRun.Visibility = Visibility.Hidden;
                 if (!string.IsNullOrEmpty(errorMessage))
@@ -238,12 +236,7 @@ namespace RSA911EditChecker
                     {
                         csvData.Rows[i]["Row"] = i + 1;
                     }
-                    using (SqlConnection sqlConn = new SqlConnection(string.Concat(new string[] {
-                        "Data Source=",
-                        Sql.SqlExpressInstance,
-                        ";Initial Catalog=",
-                        Sql.SqlDatabaseName,
-                        ";Integrated Security=SSPI;Trusted_Connection=Yes;"})))
+                    using (SqlConnection sqlConn = new SqlConnection("Data Source=" + Sql.SqlExpressInstance + ";Initial Catalog=" + Sql.SqlDatabaseName + ";Integrated Security=SSPI;Trusted_Connection=Yes;"))
                     {
                         sqlConn.Open();
                         // A failed insert is logged and reported, and no rules run against whatever
@@ -259,19 +252,19 @@ namespace RSA911EditChecker
                             errorMessage = ex.Message;
                             return;
                         }
-                        List<string> list_of_files = new List<string>();
+                        List<string> rsaRulesFolders = new List<string>();
                         foreach (BoolStringClass item in TheList.Where(item => item.Checked).ToList())
                         {
                             if (item.Checked)
                             {
                                 // Rule set folders resolve under Documents\<rules root>\<folder
                                 // name>; TheValue is the folder name.
-                                list_of_files.Add(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + RSAEditCheckerRulesRootFolder + item.TheValue);
+                                rsaRulesFolders.Add(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + RSAEditCheckerRulesRootFolder + item.TheValue);
                             }
                         }
                         int totalEditChecks = 0;
                         int totalErrors = 0;
-                        rulesResults = RulesEngine.ProcessRules(list_of_files, out totalEditChecks, csvData, out totalErrors, sqlConn, showAllErrors);
+                        rulesResults = RulesEngine.ProcessRules(rsaRulesFolders, out totalEditChecks, csvData, out totalErrors, sqlConn, showAllErrors);
                         stopwatch.Stop();
                         TimeSpan ts = stopwatch.Elapsed;
                         result = "* " + Sql.RetrieveSummaryTitle(sqlConn) + "\n* Imported " + csvData.Rows.Count.ToString() + " rows\n* Ran a total of " + totalEditChecks.ToString() + " edit checks\n* Found " + rulesResults.Rows.Count.ToString() + " unique issues and " + totalErrors.ToString() + " total errors in the uploaded data\n* Total Processing Time " + ts.ToString("mm\\:ss");
@@ -459,12 +452,12 @@ namespace RSA911EditChecker
             {
                 try
                 {
-                    Stream stream1 = webClient.OpenRead(url);
-                    if (stream1 != null)
+                    Stream stream = webClient.OpenRead(url);
+                    if (stream != null)
                     {
                         fileExists = true;
                     }
-                    stream1.Close();
+                    stream.Close();
                 }
                 catch
                 {
@@ -495,7 +488,7 @@ namespace RSA911EditChecker
             // Copies the freshly extracted "Server" tree over the live rule folders, then re-reads
             // Element1.xml so RulesXml reports the new version and date.
             Files.DirectoryCopy(RSARulesRoot + "Server", RSARulesRoot, true);
-            RulesEngine.ReadFirstRule(RSARulesRoot + "RSA Edit Checks\\Element1.xml");
+            RulesEngine.ReadFirstRule(RSARulesRoot + RSAEditChecks + "\\" + RSAFirstRuleFile);
             // The constructor calls this with a null sender on first start; the success box is
             // shown only when the user chose the menu item.
             if (sender != null)
@@ -595,8 +588,8 @@ namespace RSA911EditChecker
                 MessageBox.Show(string.Format("Failed to extract rules from zip file: {0}\n\nPlease check the file and try again.", serverZipFilePath), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
-            logger.Info(string.Format("Checking first server rule file: {0} for version and modified date", RSARulesRoot + "Server\\RSA Edit Checks\\Element1.xml"));
-            RulesXml.RsaRules firstRule = RulesEngine.ReadServerFirstRule(RSARulesRoot + "Server\\RSA Edit Checks\\Element1.xml");
+            logger.Info(string.Format("Checking first server rule file: {0} for version and modified date", RSARulesRoot + "Server\\" + RSAEditChecks + "\\" + RSAFirstRuleFile));
+            RulesXml.RsaRules firstRule = RulesEngine.ReadServerFirstRule(RSARulesRoot + "Server\\" + RSAEditChecks + "\\" + RSAFirstRuleFile);
             SetButtonVisibility();
             DateTime firstRuleModifiedDate;
             DateTime localRulesModifiedDate;
@@ -660,7 +653,7 @@ namespace RSA911EditChecker
         /// Retries also when the zip is not yet present, allowing a slow file write or sync to
         /// finish. Returns false only when all maxRetries attempts missed the file or threw.
         /// </summary>
-        private bool ExtractRulesZipFileWithRetries(string zipPath, string rSARulesRoot, int maxRetries = 3, int delayMilliseconds = 1000)
+        private bool ExtractRulesZipFileWithRetries(string zipPath, string rsaRulesRoot, int maxRetries = 3, int delayMilliseconds = 1000)
         {
             int retries = 0;
             while (retries < maxRetries)
@@ -676,14 +669,14 @@ namespace RSA911EditChecker
                     }
                     using (ZipArchive zip = ZipFile.OpenRead(zipPath))
                     {
-                        this.ExtractToDirectory(zip, rSARulesRoot + "Server\\", true);
+                        this.ExtractToDirectory(zip, rsaRulesRoot + "Server\\", true);
                         zip.Dispose();
                     }
                     break;
                 }
                 catch (Exception e)
                 {
-                    logger.Error(e, string.Format("Error extracting rules from zip file: {0} to folder: {1}.  Retrying...", zipPath, rSARulesRoot + "Server\\"));
+                    logger.Error(e, string.Format("Error extracting rules from zip file: {0} to folder: {1}.  Retrying...", zipPath, rsaRulesRoot + "Server\\"));
                     retries = retries + 1;
                     Thread.Sleep(delayMilliseconds);
                 }
@@ -755,7 +748,7 @@ namespace RSA911EditChecker
             TheList.Add(new BoolStringClass
             {
                 TheText = RSAEditChecksCheckboxText,
-                TheValue = Path.GetFileName(Path.GetDirectoryName("RSA Edit Checks\\*.*")),
+                TheValue = Path.GetFileName(Path.GetDirectoryName(RSAEditChecks + "\\*.*")),
                 Checked = false
             });
             foreach (string e in Directory.GetDirectories(RSARulesRoot))
@@ -775,17 +768,14 @@ namespace RSA911EditChecker
 
         private void CheckBoxZone_Checked(object sender, RoutedEventArgs e)
         {
-            CheckBox cb = (CheckBox)sender;
         }
 
         private void chkboxHeaderRow_Checked(object sender, RoutedEventArgs e)
         {
-            CheckBox cb = (CheckBox)sender;
         }
 
         private void chkboxGenerate_Checked(object sender, RoutedEventArgs e)
         {
-            CheckBox cb = (CheckBox)sender;
         }
 
         /// <summary>
@@ -794,9 +784,9 @@ namespace RSA911EditChecker
         /// </summary>
         private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
-            string innerExceptionSegment = e.Exception.Message != null ? e.Exception.Message : "No exception message found";
+            string exceptionMessage = e.Exception.Message != null ? e.Exception.Message : "No exception message found";
             string innerExceptionMessage = e.Exception.InnerException != null ? e.Exception.InnerException.Message : "No inner exception found.";
-            string fullMessage = string.Format("An unhandled exception occurred: {0}", innerExceptionSegment + "\nInner exception: " + innerExceptionMessage);
+            string fullMessage = string.Format("An unhandled exception occurred: {0}", exceptionMessage + "\nInner exception: " + innerExceptionMessage);
             MessageBox.Show(fullMessage, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             WriteEvent(fullMessage);
             e.Handled = true;
@@ -813,16 +803,15 @@ namespace RSA911EditChecker
         private void WriteEvent(string errorMessage)
         {
             string eventLogName = "Application";
-            string eventLogSourceSource = "Application";
-            string defaultText = errorMessage;
+            string eventLogSource = "Application";
             try
             {
                 if (!EventLog.SourceExists(eventLogName))
                 {
-                    EventLog.CreateEventSource(eventLogName, eventLogSourceSource);
+                    EventLog.CreateEventSource(eventLogName, eventLogSource);
                 }
-                EventLog.WriteEntry(eventLogName, defaultText);
-                EventLog.WriteEntry(eventLogName, defaultText, EventLogEntryType.Error, 234);
+                EventLog.WriteEntry(eventLogName, errorMessage);
+                EventLog.WriteEntry(eventLogName, errorMessage, EventLogEntryType.Error, 234);
             }
             catch (Exception ex)
             {
